@@ -24,15 +24,7 @@ namespace GameLauncher
         {
             this.scale = scale;
             Text = caption;
-            AutoScaleMode = AutoScaleMode.None;
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = false;
-            MinimizeBox = false;
-            ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
-            BackColor = Theme.Background;
-            ForeColor = Theme.Text;
-            Font = new Font("Segoe UI", 9.5f);
+            Theme.StyleDialog(this);
             ClientSize = new Size(S(560), S(300));
 
             int x = S(24), width = ClientSize.Width - x * 2;

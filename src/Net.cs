@@ -35,7 +35,7 @@ namespace GameLauncher
         /// <summary>
         /// HttpClient's own message names no address; this one says which file the server refused.
         /// </summary>
-        public static void EnsureSuccess(HttpResponseMessage response, string url)
+        internal static void EnsureSuccess(HttpResponseMessage response, string url)
         {
             if (!response.IsSuccessStatusCode)
                 throw new HttpRequestException("сервер ответил " + (int)response.StatusCode + " " + response.ReasonPhrase + " на " + url);

@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Windows.Forms;
 
 namespace GameLauncher
 {
@@ -21,6 +22,23 @@ namespace GameLauncher
                 (int)(from.R + (to.R - from.R) * amount),
                 (int)(from.G + (to.G - from.G) * amount),
                 (int)(from.B + (to.B - from.B) * amount));
+        }
+    
+        /// <summary>
+        /// The launcher's dialogs: fixed size, dark, centred on the main window. Autoscaling is off
+        /// because every size passes through the dialog's scale factor, as in MainForm.
+        /// </summary>
+        public static void StyleDialog(Form dialog)
+        {
+            dialog.AutoScaleMode = AutoScaleMode.None;
+            dialog.FormBorderStyle = FormBorderStyle.FixedDialog;
+            dialog.MaximizeBox = false;
+            dialog.MinimizeBox = false;
+            dialog.ShowInTaskbar = false;
+            dialog.StartPosition = FormStartPosition.CenterParent;
+            dialog.BackColor = Background;
+            dialog.ForeColor = Text;
+            dialog.Font = new Font("Segoe UI", 9.5f);
         }
     }
 }
