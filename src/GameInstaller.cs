@@ -60,6 +60,11 @@ namespace GameLauncher
             Manifest manifest = Json.Parse<Manifest>(await Net.GetStringAsync(http, Net.Combine(versionUrl, "manifest.json"), token));
             Manifest installed = LoadInstalled(dir);
             string state = StateDir(dir);
+            // The installed entries are looked up once per new file, so they are indexed once here.
+            Dictionary<string, ManifestFile> trusted = new Dictionary<string, ManifestFile>(StringComparer.OrdinalIgnoreCase);
+            if (installed != null && !verifyAll)
+                foreach (ManifestFile old in installed.Files)
+                    if (!trusted.ContainsKey(old.Path)) trusted.Add(old.Path, old);
 
             // Checking: a file is kept when it is already right in the folder, or already downloaded
             // into the state folder by an earlier attempt.
@@ -71,7 +76,7 @@ namespace GameLauncher
             {
                 token.ThrowIfCancellationRequested();
                 string target = LocalPath(dir, file.Path);
-                if (!(IsTrusted(installed, file, target, verifyAll) || Matches(target, file)))
+                if (!(IsTrusted(trusted, file, target) || Matches(target, file)))
                 {
                     if (Matches(LocalPath(state, file.Path), file)) toMove.Add(file);
                     else toDownload.Add(file);
@@ -114,12 +119,12 @@ namespace GameLauncher
         /// <summary>
         /// A file that the installed manifest lists with the same size and hash as the new one is
         /// trusted by its size alone; hashing every file of a large game on each update is slow.
+        /// The index is empty when every file must be hashed.
         /// </summary>
-        private static bool IsTrusted(Manifest installed, ManifestFile file, string target, bool verifyAll)
+        private static bool IsTrusted(Dictionary<string, ManifestFile> trusted, ManifestFile file, string target)
         {
-            if (verifyAll || installed == null) return false;
-            ManifestFile old = installed.Files.FirstOrDefault(f => string.Equals(f.Path, file.Path, StringComparison.OrdinalIgnoreCase));
-            return old != null && old.Size == file.Size && string.Equals(old.Sha256, file.Sha256, StringComparison.OrdinalIgnoreCase) &&
+            ManifestFile old;
+            return trusted.TryGetValue(file.Path, out old) && old.Size == file.Size && string.Equals(old.Sha256, file.Sha256, StringComparison.OrdinalIgnoreCase) &&
                 File.Exists(target) && new FileInfo(target).Length == file.Size;
         }
 
@@ -172,8 +177,7 @@ namespace GameLauncher
                         if (clock.ElapsedMilliseconds - lastReport >= 100)
                         {
                             lastReport = clock.ElapsedMilliseconds;
-                            progress.Report(new ProgressInfo { Phase = Phase.Downloading, Done = done, Total = total,
-                                BytesPerSecond = done / Math.Max(0.001, clock.Elapsed.TotalSeconds) });
+                            progress.Report(Downloading(done, total, clock));
                         }
                     }
                     sha.TransformFinalBlock(buffer, 0, 0);
@@ -187,9 +191,15 @@ namespace GameLauncher
             }
             if (File.Exists(path)) File.Delete(path);
             File.Move(part, path);
-            progress.Report(new ProgressInfo { Phase = Phase.Downloading, Done = done, Total = total,
-                BytesPerSecond = done / Math.Max(0.001, clock.Elapsed.TotalSeconds) });
+            progress.Report(Downloading(done, total, clock));
             return done;
+        }
+
+        /// <summary>The speed is the average since the download phase began.</summary>
+        private static ProgressInfo Downloading(long done, long total, Stopwatch clock)
+        {
+            return new ProgressInfo { Phase = Phase.Downloading, Done = done, Total = total,
+                BytesPerSecond = done / Math.Max(0.001, clock.Elapsed.TotalSeconds) };
         }
 
         /// <summary>
