@@ -10,41 +10,44 @@ namespace GameLauncher.Tests
         [Fact]
         public void OkAcceptsOnlyAFullPathThatValidatePathLetsThrough()
         {
-            string root = Ui.NewTempDir();
-            int validated = 0;
-            using (FolderPromptForm dialog = new FolderPromptForm(1f, "Установка", "Игра", "Папка установки", "", "", "Установить", "Отмена"))
+            Ui.OnUiThread(delegate
             {
-                dialog.ValidatePath = delegate (string path)
+                string root = Ui.NewTempDir();
+                int validated = 0;
+                using (FolderPromptForm dialog = new FolderPromptForm(1f, "Установка", "Игра", "Папка установки", "", "", "Установить", "Отмена"))
                 {
-                    validated++;
-                    if (path.EndsWith("taken")) return "В этой папке уже установлена другая игра.";
-                    return path.EndsWith("declined") ? "" : null;
-                };
-                TextBox box = Ui.All(dialog).OfType<TextBox>().Single();
-                Label error = Ui.All(dialog).OfType<Label>().Single(l => l.ForeColor == Theme.Danger);
-                FlatButton ok = Ui.All(dialog).OfType<FlatButton>().Single(b => b.Text == "Установить");
+                    dialog.ValidatePath = delegate (string path)
+                    {
+                        validated++;
+                        if (path.EndsWith("taken")) return "В этой папке уже установлена другая игра.";
+                        return path.EndsWith("declined") ? "" : null;
+                    };
+                    TextBox box = Ui.All(dialog).OfType<TextBox>().Single();
+                    Label error = Ui.All(dialog).OfType<Label>().Single(l => l.ForeColor == Theme.Danger);
+                    FlatButton ok = Ui.All(dialog).OfType<FlatButton>().Single(b => b.Text == "Установить");
 
-                foreach (string refused in new[] { "", "relative/dir" })
-                {
-                    box.Text = refused;
+                    foreach (string refused in new[] { "", "relative/dir" })
+                    {
+                        box.Text = refused;
+                        Ui.Click(ok);
+                        Assert.NotEqual("", error.Text);
+                    }
+                    Assert.Equal(0, validated);
+
+                    box.Text = Path.Combine(root, "taken");
                     Ui.Click(ok);
-                    Assert.NotEqual("", error.Text);
+                    Assert.Equal("В этой папке уже установлена другая игра.", error.Text);
+                    box.Text = Path.Combine(root, "declined");
+                    Ui.Click(ok);
+                    Assert.Equal("", error.Text);
+                    Assert.Equal(DialogResult.None, dialog.DialogResult);
+
+                    box.Text = Path.Combine(root, "x", "..", "fine") + " ";
+                    Ui.Click(ok);
+                    Assert.Equal(DialogResult.OK, dialog.DialogResult);
+                    Assert.Equal(Path.Combine(root, "fine"), dialog.SelectedPath);
                 }
-                Assert.Equal(0, validated);
-
-                box.Text = Path.Combine(root, "taken");
-                Ui.Click(ok);
-                Assert.Equal("В этой папке уже установлена другая игра.", error.Text);
-                box.Text = Path.Combine(root, "declined");
-                Ui.Click(ok);
-                Assert.Equal("", error.Text);
-                Assert.Equal(DialogResult.None, dialog.DialogResult);
-
-                box.Text = Path.Combine(root, "x", "..", "fine") + " ";
-                Ui.Click(ok);
-                Assert.Equal(DialogResult.OK, dialog.DialogResult);
-                Assert.Equal(Path.Combine(root, "fine"), dialog.SelectedPath);
-            }
+            });
         }
 
         [Fact]

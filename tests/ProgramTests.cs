@@ -9,34 +9,37 @@ namespace GameLauncher.Tests
         [Fact]
         public void ASecondStartHandsOverToTheRunningLauncherAndExits()
         {
-            ProcessStartInfo start = new ProcessStartInfo(typeof(Program).Assembly.Location) { UseShellExecute = false };
-            using (Process first = Process.Start(start))
+            Ui.OnUiThread(delegate
             {
-                try
+                ProcessStartInfo start = new ProcessStartInfo(typeof(Program).Assembly.Location) { UseShellExecute = false };
+                using (Process first = Process.Start(start))
                 {
-                    Assert.True(Ui.PumpUntil(delegate
+                    try
                     {
-                        try
+                        Assert.True(Ui.PumpUntil(delegate
                         {
-                            using (TcpClient client = new TcpClient("127.0.0.1", 47615)) return true;
-                        }
-                        catch (SocketException)
+                            try
+                            {
+                                using (TcpClient client = new TcpClient("127.0.0.1", 47615)) return true;
+                            }
+                            catch (SocketException)
+                            {
+                                return false;
+                            }
+                        }));
+                        using (Process second = Process.Start(start))
                         {
-                            return false;
+                            Assert.True(second.WaitForExit(10000));
+                            Assert.Equal(0, second.ExitCode);
                         }
-                    }));
-                    using (Process second = Process.Start(start))
-                    {
-                        Assert.True(second.WaitForExit(10000));
-                        Assert.Equal(0, second.ExitCode);
+                        Assert.False(first.HasExited);
                     }
-                    Assert.False(first.HasExited);
+                    finally
+                    {
+                        first.Kill();
+                    }
                 }
-                finally
-                {
-                    first.Kill();
-                }
-            }
+            });
         }
     }
 }

@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Windows.Forms;
@@ -110,6 +112,37 @@ namespace GameLauncher.Tests
         static Ui()
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", NewTempDir());
+            Thread thread = new Thread(delegate ()
+            {
+                // As under Application.Run, awaits in a form resume on this thread.
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                foreach (Action body in uiWork.GetConsumingEnumerable()) body();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+        }
+
+        private static readonly BlockingCollection<Action> uiWork = new BlockingCollection<Action>();
+
+        /// <summary>
+        /// Runs a test body on the one thread that all tests use for forms, as the launcher runs
+        /// all its forms on its main thread. Mono's WinForms posts every await continuation to a
+        /// control made on the first thread that used it, so a form on any other thread would
+        /// wait for continuations that never come.
+        /// </summary>
+        public static void OnUiThread(Action body)
+        {
+            Exception error = null;
+            using (ManualResetEventSlim done = new ManualResetEventSlim())
+            {
+                uiWork.Add(delegate
+                {
+                    try { body(); } catch (Exception exception) { error = exception; }
+                    done.Set();
+                });
+                done.Wait();
+            }
+            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
 
         public static string NewTempDir()
