@@ -371,8 +371,16 @@ namespace GameLauncher
                     CancellationToken.None);
                 // Parsed before it is written, so the cache file only ever holds text that parsed.
                 catalog = Json.Parse<Catalog>(text);
-                Directory.CreateDirectory(Settings.CacheDir);
-                File.WriteAllText(CatalogCachePath, text);
+                try
+                {
+                    Directory.CreateDirectory(Settings.CacheDir);
+                    File.WriteAllText(CatalogCachePath, text);
+                }
+                catch
+                {
+                    // The cache is only the offline fallback; a catalog that could not be cached
+                    // is still fresh, so the launcher stays online with it.
+                }
                 offline = false;
             }
             catch (Exception exception)
@@ -890,7 +898,8 @@ namespace GameLauncher
                 // Process.Start can return null when no new process is started; then there is
                 // nothing to track.
                 if (process == null) return;
-                process.EnableRaisingEvents = true;
+                // The handler is attached before exit events are enabled, so a game that exits
+                // at once is still seen to end.
                 process.Exited += delegate
                 {
                     if (IsDisposed) return;
@@ -903,6 +912,7 @@ namespace GameLauncher
                         RefreshView();
                     }));
                 };
+                process.EnableRaisingEvents = true;
                 game.Process = process;
                 game.Message = null;
                 RefreshView();
