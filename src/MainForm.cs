@@ -889,12 +889,12 @@ namespace GameLauncher
             }
             try
             {
-                ProcessStartInfo info = new ProcessStartInfo(exe, game.Entry.Args ?? "")
+                ProcessStartInfo startInfo = new ProcessStartInfo(exe, game.Entry.Args ?? "")
                 {
                     WorkingDirectory = Path.GetDirectoryName(exe),
                     UseShellExecute = false,
                 };
-                Process process = Process.Start(info);
+                Process process = Process.Start(startInfo);
                 // Process.Start can return null when no new process is started; then there is
                 // nothing to track.
                 if (process == null) return;
