@@ -1064,7 +1064,7 @@ namespace GameLauncher
                 newDir.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)) return;
             // Only an unfinished install is cleaned up; a folder that has a manifest is never
             // touched.
-            if (GameInstaller.LoadInstalled(previous) != null) return;       // a finished install stays
+            if (GameInstaller.LoadInstalled(previous) != null) return;
             GameInstaller.TryDeleteDirectory(GameInstaller.StateDir(previous));
             try
             {
@@ -1121,8 +1121,8 @@ namespace GameLauncher
         private async Task OfferLauncherUpdateAsync(LauncherInfo launcher)
         {
             if (launcherUpdateOffered || launcher == null || string.IsNullOrEmpty(launcher.Url)) return;
-            // Compared with the version built into the form text, which must be kept in step with
-            // the footer label.
+            // Compared with this build's version, written out here, in the message below and in the
+            // footer label, which must be kept in step.
             if (!LauncherSetup.IsNewer(launcher.Version, "1.1.0")) return;
             // Offered at most once per run, even if refreshes keep finding the same newer version.
             launcherUpdateOffered = true;
