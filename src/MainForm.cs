@@ -1121,8 +1121,8 @@ namespace GameLauncher
         private async Task OfferLauncherUpdateAsync(LauncherInfo launcher)
         {
             if (launcherUpdateOffered || launcher == null || string.IsNullOrEmpty(launcher.Url)) return;
-            // Compared with this build's version, written out here, in the message below and in the
-            // footer label, which must be kept in step.
+            // Compared with this build's version. It is written out wherever it is used, here and in
+            // the message below as in the footer label and the settings dialog, so all are kept in step.
             if (!LauncherSetup.IsNewer(launcher.Version, "1.1.0")) return;
             // Offered at most once per run, even if refreshes keep finding the same newer version.
             launcherUpdateOffered = true;
